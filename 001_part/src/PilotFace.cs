@@ -97,8 +97,8 @@ public static class PilotFace
     };
 
     // Le espressioni: neutro, colpo ricevuto, le due derive, boost, ghigno,
-    // occhi chiusi e l'apertura degli occhi.
-    public enum Expr { Neutral, Hit, Left, Right, Boost, Grin, Closed, Opening }
+    // allarme, occhi chiusi e l'apertura degli occhi.
+    public enum Expr { Neutral, Hit, Left, Right, Boost, Grin, Warn, Closed, Opening }
 
     // Una definizione per espressione, nell'ordine di Expr (Opening usa Closed).
     private class ExprDef { public float[] brow; public float[][] eye; public bool iris, lensCross, lensShut; public float irisDx, irisR, lensDx, lensR; public float[][] mouth; }
@@ -130,6 +130,11 @@ public static class PilotFace
             eye = new[] { new[] { -52f, -33f, -40f, -36f, -26f, -36f, -16f, -33f, -28f, -30f, -42f, -30f, -52f, -33f } },
             iris = true, irisR = 4.5f, lensR = 3.5f,
             mouth = new[] { new[] { -24f, 38f, -10f, 43f, 10f, 44f }, new[] { -10f, 50f, 6f, 50f } } },
+        // Warn — sopracciglia alte e tese, occhio spalancato, lens a mirino, bocca serrata
+        new ExprDef { brow = new[] { -54f, -52f, -38f, -58f, -16f, -54f },
+            eye = new[] { new[] { -53f, -34f, -40f, -41f, -26f, -41f, -15f, -34f, -28f, -28f, -42f, -28f, -53f, -34f } },
+            iris = true, irisR = 3f, lensR = 8f, lensCross = true,
+            mouth = new[] { new[] { -20f, 47f, 8f, 47f } } },
         // Closed — occhio chiuso, niente iride, bocca intatta
         new ExprDef { brow = Brow, eye = new[] { new[] { -52f, -33f, -40f, -29f, -28f, -29f, -16f, -33f },
             new[] { -50f, -37f, -34f, -36f, -18f, -37f } }, lensR = 6f, mouth = Mouth },
@@ -197,7 +202,7 @@ public static class PilotFace
     private static Vector2 _o;
     private static float _s, _z;
 
-    public enum Damage { Intact, Hurt, Critical, Flatline }
+    public enum Damage { Intact, Hurt, Critical, Flatline, None = Intact }
 
     // Apertura dell'occhio, 0 chiuso → 1 spalancato.
     public static float EyeOpen;
@@ -236,8 +241,9 @@ public static class PilotFace
     }
 
     // headOnly: salta i tratti tutti sotto y = 121, cioè il piastrone.
+    // underlay: only the HUD names it, always false; no call asks for an underlay, so it adds nothing.
     public static void Draw(BeamMesh beams, Vector2 center, float scale, float z,
-        Expr expr, Damage dmg, Color col, Color red, bool headOnly = false)
+        Expr expr, Damage dmg, Color col, Color red, bool headOnly = false, bool underlay = false)
     {
         // Must be set before any P, Line, Ring or Dot call, since they read these fields.
         _b = beams; _o = center; _s = scale; _z = z;

@@ -9,6 +9,12 @@ public static class VectorSymbols
     public const int VegvisirIndex = 6;
     public static int Count => 7;
 
+    /// <summary>The stages' emblem indices, in stage order.</summary>
+    public static class Type
+    {
+        public const int Diamond = 0, Triangle = 1, Cross = 2, Hexagon = 3, Star = 4;
+    }
+
     delegate void Seg(Vector3 a, Vector3 b);
 
     /// <summary>

@@ -305,7 +305,10 @@ namespace UnityEngine
     }
 
     /// <summary>Data asset (level data of the game).</summary>
-    public class ScriptableObject : Object { }
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
 
     /// <summary>Raw file asset.</summary>
     public class TextAsset : Object

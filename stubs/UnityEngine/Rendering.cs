@@ -82,7 +82,7 @@ namespace UnityEngine
         public int[] GetIndices(int submesh) => (int[])_subs[submesh].indices.Clone();
         public MeshTopology GetTopology(int submesh) => _subs[submesh].topology;
 
-        public void Clear(bool keepVertexLayout)
+        public void Clear(bool keepVertexLayout = true)
         {
             _vertices = new Vector3[0];
             _colors = new Color[0];
