@@ -46,8 +46,6 @@ namespace Rewired
         readonly float[] _axes;
         readonly bool[] _held, _was;
         GamepadTemplate _template;
-        /// <summary>The device layer's record of this joystick, if a device layer connected it.</summary>
-        internal Interfaces.IInputManagerJoystickPublic source;
 
         public Joystick(string name, int axisCount, int buttonCount, bool isGamepad) : base(name, ControllerType.Joystick)
         {
@@ -63,10 +61,6 @@ namespace Rewired
         public int buttonCount => buttons.Length;
 
         public float GetAxis(int index) => _axes[index];
-
-        /// <summary>Sets a vibration motor's level (0..1) on the device, if it has that motor.</summary>
-        public void SetVibration(int motorIndex, float motorLevel) => source?.SetVibration(motorLevel, motorIndex);
-
         public bool GetButton(int index) => _held[index];
         public bool GetButtonDown(int index) => _held[index] && !_was[index];
 
