@@ -66,6 +66,7 @@ public static class VectorFont
         ['<'] = "350331",
         ['>'] = "154311",
         ['?'] = "05163645442322 2020",
+        ['\u221e'] = "031423344332231203",   // infinity: the endless checkpoint count
     };
 
     // The strokes above as segment end points, two per segment, in drawing order.
