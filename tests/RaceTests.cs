@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// Issue 6: the race scene's classes, run in the player loop from a hub launch of the real race scene.
+[Collection("Engine")]
+public class RaceTests
+{
+    /// <summary>The race scene as the program loads it, started from the hangar, at the green light.</summary>
+    static (ShipController ship, OpponentManager rivals) StartRace(float gateTime = 0f)
+    {
+        Play.Boot(Host.Scenes.Race);
+        if (gateTime > 0f) Object.FindFirstObjectByType<CheckpointManager>().timeLimit = gateTime;
+        Play.Game.HubLaunch(0, 0, 0);
+        Assert.True(Play.RunUntil("Racing", 20));
+        return (Play.Game.ship, OpponentManager.Instance);
+    }
+
+    /// <summary>
+    /// Holds the throttle and steers with Left/Right toward a lateral line (m, + = right) for that
+    /// long, or until done says so; the steer keys chase a lateral speed that closes the gap.
+    /// </summary>
+    static void Drive(ShipController ship, float lat, float seconds, System.Func<bool> done = null)
+    {
+        Engine.SetKey(KeyCode.UpArrow, true);
+        float end = Time.unscaledTime + seconds, prev = ship.Lateral;
+        while (Time.unscaledTime < end && (done == null || !done()))
+        {
+            float vel = (ship.Lateral - prev) / Engine.FixedStep, want = Mathf.Clamp((lat - ship.Lateral) * 1.5f, -6f, 6f);
+            prev = ship.Lateral;
+            Engine.SetKey(KeyCode.LeftArrow, vel > want + 0.5f);
+            Engine.SetKey(KeyCode.RightArrow, vel < want - 0.5f);
+            Engine.Step();
+        }
+        Engine.SetKey(KeyCode.LeftArrow, false);
+        Engine.SetKey(KeyCode.RightArrow, false);
+    }
+
+    [Fact]
+    public void RivalsAdvanceAndTheStandingsRankThemWithThePlayer()
+    {
+        var (ship, om) = StartRace();
+        Assert.Equal(4, om.All.Count);
+        Assert.Equal(5, om.PlayerRank);                       // the player starts behind the grid
+        float[] grid = om.All.Select(o => o.s).ToArray();
+
+        Drive(ship, 0f, 10f, () => om.PlayerRank < 5);        // the player passes a rival
+        Assert.True(om.PlayerRank < 5, "the player passed no rival");
+        Drive(ship, 0f, 2f);
+        for (int i = 0; i < 4; i++) Assert.True(om.All[i].s > grid[i] + 100f, $"rival {i} at {om.All[i].s}");
+        Assert.Equal(om.All.Count(o => o.s > ship.DistanceS) + 1, om.PlayerRank);
+
+        om.FinishRace();                                      // as the outro does at the last gate
+        Assert.Equal(5, om.Board.Count);
+        Assert.Equal(1, om.Board.Count(r => r.player));
+        Assert.True(om.Board[om.PlayerRank - 1].player);
+        var byDistance = om.All.OrderByDescending(o => o.s).Select(o => o.col).ToList();
+        Assert.Equal(byDistance, om.Board.Where(r => !r.player).Select(r => r.col).ToList());
+        Assert.All(om.Board, r => Assert.Null(r.dnfCause));
+    }
+
+    [Fact]
+    public void APickedUpMissileLocksFiresAndDestroysARival()
+    {
+        var (ship, om) = StartRace();
+        var weapons = WeaponManager.Instance;
+        var outs = new List<string>();
+        om.OnRivalOut += outs.Add;
+        Drive(ship, 0f, 2f);
+        weapons.GiveBossReward();                             // the game's own pickup of a missile
+        Assert.Equal(WeaponType.Missile, weapons.PlayerWeapon);
+        Drive(ship, 0f, 0.7f);
+        Assert.True(weapons.Locked);
+        float score = ship.Score;
+
+        Engine.SetKey(KeyCode.Space, true);                   // fire
+        Engine.Step();
+        Engine.SetKey(KeyCode.Space, false);
+        Assert.Equal(WeaponType.None, weapons.PlayerWeapon);
+        Drive(ship, 0f, 3f, () => outs.Count > 0);
+
+        Assert.Single(outs);
+        Assert.EndsWith(" DESTROYED", outs[0]);
+        Assert.True(ship.Score - score >= weapons.rivalKillScore, $"score {score} -> {ship.Score}");
+        Drive(ship, 0f, 2f);                                  // the blast plays, the rival is gone
+        Assert.Equal(1, om.All.Count(o => o.deadT > 0f));
+        om.FinishRace();
+        Assert.Equal("DESTROYED", om.Board[4].dnfCause);
+    }
+
+    [Fact]
+    public void FlyingThroughACoinRowScoresEachCoin()
+    {
+        // The first gate (600 m in 13 s) is beyond a plain full-throttle run; the gate clock is not
+        // under test here.
+        var (ship, _) = StartRace(60f);
+        int cell = 1;
+        float rowS, frac;
+        int count;
+        while (!TrackPath.CoinRowInCell(cell, out rowS, out frac, out count)) cell++;
+        float lat = frac * TrackPath.HalfWidth(rowS), last = ship.Score;
+        int coins = 0;
+        Drive(ship, lat, 40f, () =>
+        {
+            if (ship.Score - last >= 100f) coins++;           // a coin is worth 100 at once
+            last = ship.Score;
+            return ship.DistanceS > rowS + count * 7f + 5f;
+        });
+        Assert.True(ship.DistanceS > rowS, $"ship at {ship.DistanceS}, row at {rowS}");
+        Assert.Equal(count, coins);
+    }
+
+    [Fact]
+    public void HittingTheWallCostsShieldAndAtZeroShieldTheShipExplodes()
+    {
+        var (ship, _) = StartRace();                         // the rivals' grid is ahead: no contact
+        int exploded = 0;
+        ship.OnExploded += () => exploded++;
+        Engine.SetKey(KeyCode.UpArrow, true);
+        Engine.SetKey(KeyCode.LeftArrow, true);               // hard left into the wall
+        for (int i = 0; i < 180 && ship.Shield01 >= 0.95f; i++) Engine.Step();
+        Assert.True(ship.Shield01 < 0.95f, $"shield {ship.Shield01}");
+        Assert.True(ship.Lateral < -TrackPath.HalfWidth(ship.DistanceS), $"lateral {ship.Lateral}");
+        Assert.False(ship.IsDead);
+
+        ship.shield = 0.05f;                                  // a worn ship: the scrape takes the rest
+        for (int i = 0; i < 180 && !ship.IsDead; i++) Engine.Step();
+        Assert.Equal(1, exploded);
+        Assert.Equal(ShipController.DeathCause.Destroyed, ship.LastDeathCause);
+        Assert.Equal("GameOver", Play.Game.MenuState);
+    }
+}
