@@ -64,7 +64,8 @@ namespace Host
             while (Time.unscaledTime < seconds)
             {
                 float t = Time.unscaledTime;
-                foreach (var p in presses) Engine.SetKey(p.key, t >= p.t && t < p.t + p.hold);
+                // a key is held while any of its presses is on, so a later press of the same key cannot release an earlier one
+                foreach (var k in presses.Select(p => p.key).Distinct()) Engine.SetKey(k, presses.Any(p => p.key == k && t >= p.t && t < p.t + p.hold));
                 Engine.Step();
                 foreach (var s in shots.Where(s => s.t <= Time.unscaledTime && s.t > t)) Svg.Write(s.file);
             }
@@ -118,7 +119,8 @@ namespace Host
             foreach (var beams in Object.FindObjectsByType<BeamMesh>(FindObjectsSortMode.None))
             {
                 var filter = beams.GetComponent<MeshFilter>();
-                if (cam == null || !beams.gameObject.activeInHierarchy || filter == null || filter.sharedMesh == null) continue;
+                if (cam == null || !beams.gameObject.activeInHierarchy || (cam.cullingMask & (1 << beams.gameObject.layer)) == 0
+                    || filter == null || filter.sharedMesh == null) continue;
                 Vector3[] v = filter.sharedMesh.vertices;
                 Color[] c = filter.sharedMesh.colors;
                 int[] idx = filter.sharedMesh.GetIndices(0);

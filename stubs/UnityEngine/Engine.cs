@@ -511,6 +511,7 @@ namespace UnityEngine
         LeftArrow = 276,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         LeftControl = 306,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4,
         JoystickButton5, JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
         JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13, JoystickButton14,

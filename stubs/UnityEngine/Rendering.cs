@@ -79,7 +79,8 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetSub(submesh, triangles.ToArray(), MeshTopology.Triangles);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetSub(submesh, indices.ToArray(), topology);
-        public int[] GetIndices(int submesh) => (int[])_subs[submesh].indices.Clone();
+        /// <summary>A submesh never set (a new or cleared mesh) has no indices, as in Unity.</summary>
+        public int[] GetIndices(int submesh) => submesh < _subs.Count ? (int[])_subs[submesh].indices.Clone() : new int[0];
         public MeshTopology GetTopology(int submesh) => _subs[submesh].topology;
 
         public void Clear(bool keepVertexLayout = true)
