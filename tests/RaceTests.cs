@@ -8,10 +8,9 @@ using Xunit;
 public class RaceTests
 {
     /// <summary>The race scene as the program loads it, started from the hangar, at the green light.</summary>
-    static (ShipController ship, OpponentManager rivals) StartRace(float gateTime = 0f)
+    static (ShipController ship, OpponentManager rivals) StartRace()
     {
         Play.Boot(Host.Scenes.Race);
-        if (gateTime > 0f) Object.FindFirstObjectByType<CheckpointManager>().timeLimit = gateTime;
         Play.Game.HubLaunch(0, 0, 0);
         Assert.True(Play.RunUntil("Racing", 20));
         return (Play.Game.ship, OpponentManager.Instance);
@@ -22,12 +21,16 @@ public class RaceTests
     /// long, or until done says so; the steer keys chase a lateral speed that closes the gap.
     /// </summary>
     static void Drive(ShipController ship, float lat, float seconds, System.Func<bool> done = null)
+        => Drive(ship, () => lat, seconds, done);
+
+    /// <summary>As Drive, toward a lateral line that moves (read each frame).</summary>
+    static void Drive(ShipController ship, System.Func<float> lat, float seconds, System.Func<bool> done = null)
     {
         Engine.SetKey(KeyCode.UpArrow, true);
         float end = Time.unscaledTime + seconds, prev = ship.Lateral;
         while (Time.unscaledTime < end && (done == null || !done()))
         {
-            float vel = (ship.Lateral - prev) / Engine.FixedStep, want = Mathf.Clamp((lat - ship.Lateral) * 1.5f, -6f, 6f);
+            float vel = (ship.Lateral - prev) / Engine.FixedStep, want = Mathf.Clamp((lat() - ship.Lateral) * 6f, -12f, 12f);
             prev = ship.Lateral;
             Engine.SetKey(KeyCode.LeftArrow, vel > want + 0.5f);
             Engine.SetKey(KeyCode.RightArrow, vel < want - 0.5f);
@@ -90,25 +93,28 @@ public class RaceTests
     }
 
     [Fact]
-    public void FlyingThroughACoinRowScoresEachCoin()
+    public void FlyingThroughTheCoinsScoresEachCoin()
     {
-        // The first gate (600 m in 13 s) is beyond a plain full-throttle run; the gate clock is not
-        // under test here.
-        var (ship, _) = StartRace(60f);
-        int cell = 1;
-        float rowS, frac;
-        int count;
-        while (!TrackPath.CoinRowInCell(cell, out rowS, out frac, out count)) cell++;
-        float lat = frac * TrackPath.HalfWidth(rowS), last = ship.Score;
-        int coins = 0;
-        Drive(ship, lat, 40f, () =>
+        // The demo's song stage lays its coins on the melody's line (Layout.coins, lateral =
+        // latFrac * HalfWidth, as CoinManager places them); steering onto each in turn over the
+        // first 300 m takes every one, 100 points at once.
+        var (ship, _) = StartRace();
+        var coins = TrackPath.Layout.coins.Where(c => c.s < 300f).ToArray();
+        Assert.True(coins.Length >= 5, $"{coins.Length} coins");
+        float last = ship.Score;
+        int picked = 0;
+        Drive(ship, () =>
         {
-            if (ship.Score - last >= 100f) coins++;           // a coin is worth 100 at once
+            var next = coins.FirstOrDefault(c => c.s > ship.DistanceS, coins[coins.Length - 1]);
+            return next.latFrac * TrackPath.HalfWidth(next.s);
+        }, 20f, () =>
+        {
+            if (ship.Score - last >= 100f) picked++;          // a coin is worth 100 at once
             last = ship.Score;
-            return ship.DistanceS > rowS + count * 7f + 5f;
+            return ship.DistanceS > 305f;
         });
-        Assert.True(ship.DistanceS > rowS, $"ship at {ship.DistanceS}, row at {rowS}");
-        Assert.Equal(count, coins);
+        Assert.True(ship.DistanceS > 305f, $"ship at {ship.DistanceS}");
+        Assert.Equal(coins.Length, picked);
     }
 
     [Fact]

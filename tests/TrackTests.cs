@@ -142,16 +142,19 @@ public class TrackTests
     [Fact]
     public void GatesStayOutOfTheLeapAndDrivingThroughOneCountsIt()
     {
-        var (ship, cp) = Race();
-        int moved = 0;
-        for (int k = 1; k <= cp.totalCheckpoints; k++)
+        var (ship, cp) = Race();                 // the demo starts the song stage: its own gate list
+        float[] list = TrackPath.Layout.checkpoints;
+        float leap = TrackPath.Layout.leapStart;
+        Assert.Equal(cp.totalCheckpoints, list.Length);
+        bool spans = false;
+        for (int k = 1; k <= list.Length; k++)
         {
-            float g = cp.GateS(k), even = k * cp.spacing;
-            Assert.False(TrackPath.InLeapZone(g), "gate " + k);
-            if (TrackPath.InLeapZone(even)) { moved++; Assert.True(g > even); }
-            else Assert.Equal(even, g);
+            Assert.Equal(list[k - 1], cp.GateS(k));
+            Assert.False(TrackPath.InLeapZone(cp.GateS(k)), "gate " + k);
+            if (k > 1) Assert.True(cp.GateS(k) > cp.GateS(k - 1), "gate " + k);
+            spans |= k < list.Length && cp.GateS(k) < leap && cp.GateS(k + 1) > leap;
         }
-        Assert.True(moved > 0);                  // the level's leap covers some gates: they go past it
+        Assert.True(spans);                      // the leap lies between two gates, none inside it
 
         float passedAt = -1f;
         cp.OnGatePassed += (s, final) => passedAt = s;

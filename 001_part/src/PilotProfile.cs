@@ -16,7 +16,11 @@ using UnityEngine;
 public static class PilotProfile
 {
     // Interruttore generale: spento, il file non viene nemmeno letto.
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
+    public static bool Enabled = true;
+#else
     public static bool Enabled = false;
+#endif
     /// <summary>
     /// Reset to false on every load and set true only by a parsed attivo value other than zero.
     /// </summary>
