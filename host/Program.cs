@@ -17,15 +17,15 @@ namespace Host
     {
         const string Usage =
             "usage: Host [--seconds N] [--scene Splash|VectrexRace] [--keys t:Key[+hold],...] [--script file]\n" +
-            "            [--shot t:file.svg]... [--wav file.wav] [--prefs file] [--data dir] [--quiet]";
+            "            [--shot t:file.svg]... [--wav file.wav] [--prefs file] [--data dir] [--pad] [--quiet]";
 
         public static int Main(string[] args)
         {
             float seconds = 30f;
             string scene = Scenes.Splash, wav = null;
-            var presses = new List<(float t, KeyCode key, float hold)>();
+            var presses = new List<(float t, string key, float value, float hold)>();
             var shots = new List<(float t, string file)>();
-            bool quiet = false;
+            bool quiet = false, pad = false;
             Engine.PrefsPath = "playerprefs.txt";
             for (int i = 0; i < args.Length; i++)
             {
@@ -41,6 +41,7 @@ namespace Host
                     case "--prefs": Engine.PrefsPath = v; i++; break;
                     case "--data": Engine.DataPath = v; i++; break;
                     case "--quiet": quiet = true; break;
+                    case "--pad": pad = true; break;
                     default: Console.Error.WriteLine(Usage); return 2;
                 }
             }
@@ -61,11 +62,19 @@ namespace Host
 
             Scenes.Register();
             Engine.Boot(scene);
+            // a gamepad inside SDL, read by the input library's SDL2 layer like a real one
+            int padId = pad ? Rewired.VirtualJoystick.Attach("Virtual Pad") : -1;
+            if (pad) Console.WriteLine(padId >= 0 ? "pad attached" : "pad: SDL2 refused the virtual joystick");
             while (Time.unscaledTime < seconds)
             {
                 float t = Time.unscaledTime;
                 // a key is held while any of its presses is on, so a later press of the same key cannot release an earlier one
-                foreach (var k in presses.Select(p => p.key).Distinct()) Engine.SetKey(k, presses.Any(p => p.key == k && t >= p.t && t < p.t + p.hold));
+                foreach (var k in presses.Select(p => p.key).Distinct())
+                {
+                    var on = presses.Where(p => p.key == k && t >= p.t && t < p.t + p.hold).ToList();
+                    if (!k.StartsWith("Pad.")) Engine.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), k), on.Count > 0);
+                    else if (padId >= 0) SetPad(padId, k.Substring(4), on.Count > 0 ? on[0].value : 0f);
+                }
                 Engine.Step();
                 foreach (var s in shots.Where(s => s.t <= Time.unscaledTime && s.t > t)) Svg.Write(s.file);
             }
@@ -76,8 +85,9 @@ namespace Host
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        // "2.5:Return" presses Return at 2.5 s for one frame's worth (0.1 s); "4:UpArrow+1.5" holds it 1.5 s.
-        static void ParseKeys(IEnumerable<string> items, List<(float, KeyCode, float)> into)
+        // "2.5:Return" presses Return at 2.5 s for 0.1 s; "4:UpArrow+1.5" holds it 1.5 s; with --pad,
+        // "4:Pad.A+0.5" holds the pad's A button and "5:Pad.LeftStickX=-0.8+2" holds its stick at -0.8 (GamepadLayout names).
+        static void ParseKeys(IEnumerable<string> items, List<(float, string, float, float)> into)
         {
             foreach (string raw in items)
             {
@@ -85,11 +95,22 @@ namespace Host
                 if (item.Length == 0 || item.StartsWith("#")) continue;
                 int colon = item.IndexOf(':');
                 string keyPart = item.Substring(colon + 1);
-                float hold = 0.1f;
-                int plus = keyPart.IndexOf('+');
+                float hold = 0.1f, value = 1f;
+                int plus = keyPart.LastIndexOf('+');
                 if (plus > 0) { hold = F(keyPart.Substring(plus + 1)); keyPart = keyPart.Substring(0, plus); }
-                into.Add((F(item.Substring(0, colon)), (KeyCode)Enum.Parse(typeof(KeyCode), keyPart), hold));
+                int eq = keyPart.IndexOf('=');
+                if (eq > 0) { value = F(keyPart.Substring(eq + 1)); keyPart = keyPart.Substring(0, eq); }
+                if (!keyPart.StartsWith("Pad.")) Enum.Parse(typeof(KeyCode), keyPart); // a wrong name fails here, not mid-run
+                into.Add((F(item.Substring(0, colon)), keyPart, value, hold));
             }
+        }
+
+        static void SetPad(int id, string element, float value)
+        {
+            int index = (int)typeof(Rewired.GamepadLayout).GetField(element).GetValue(null);
+            if (Array.IndexOf(new[] { "LeftStickX", "LeftStickY", "RightStickX", "RightStickY", "LeftTrigger", "RightTrigger" }, element) >= 0)
+                Rewired.VirtualJoystick.SetAxis(id, index, value);
+            else Rewired.VirtualJoystick.SetButton(id, index, value != 0f);
         }
 
         static void PrintFigures()

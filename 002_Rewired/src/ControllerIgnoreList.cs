@@ -226,6 +226,8 @@ internal abstract class SdlControllerBase : ISdlController, IDisposable {
 
 	public abstract void Update(Rewired.UpdateLoopType updateLoop);
 
+	public abstract void SetUpdateLoop(Rewired.UpdateLoopType updateLoop);
+
 	public abstract void Initialize();
 
 	public abstract void SetRepeat(int motorIndex, float level, bool repeat);
@@ -235,6 +237,12 @@ internal abstract class SdlControllerBase : ISdlController, IDisposable {
 	protected abstract void OnStop();
 
 	public abstract bool IsReady();
+
+	protected bool isAvailable {
+		get {
+			return this.IsHandleValid();
+		}
+	}
 
 	public bool IsHandleValid() {
 		if (this.Handle == null) {
@@ -383,9 +391,13 @@ internal abstract class SdlDeviceInfo : IDeviceHaptics {
 
 	public Rewired.PidVid DevicePidVid;
 
+	public int InstanceId;
+
+	public string Serial;
+
 	int IDeviceHaptics.InstanceId {
 		get {
-			return this.DeviceIndex;
+			return this.InstanceId;
 		}
 	}
 

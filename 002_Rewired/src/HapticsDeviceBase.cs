@@ -80,6 +80,9 @@ internal abstract class HapticsDeviceBase : SdlControllerBase, JoystickDevice, I
 		this.buttons.SetUpdateLoop(updateLoop);
 	}
 
+	public override void Update(UpdateLoopType updateLoop) { SetUpdateLoop(updateLoop); }
+	void JoystickDevice.SetScratchpad(UpdateLoopType updateLoop) { SetUpdateLoop(updateLoop); }
+
 	public override void Initialize()
 	{
 		// This resets the per-frame pressed flags of the active button set.
@@ -102,6 +105,48 @@ internal abstract class HapticsDeviceBase : SdlControllerBase, JoystickDevice, I
 	public int GetProductId2() { return ((IDeviceIdentifier)this.DeviceInfo).ProductId; }
 	public int GetProductVersion() { return ((IDeviceIdentifier)this.DeviceInfo).ProductVersion; }
 	public int GetSlotIndex() { return ((IDeviceIdentifier)this.DeviceInfo).SlotIndex; }
+
+	// The same values under the names JoystickDevice, ISdlDevice and IRumbleReceiver give them
+
+	DeviceHandle JoystickDevice.Handle { get { return this.DeviceHandle; } }
+	DeviceKind JoystickDevice.Kind { get { return this.Kind; } }
+	public bool IsConnected { get { return IsHandleValid(); } }
+	public int InstanceId { get { return this.DeviceInfo.InstanceId; } }
+	public int id { get { return InstanceId; } }
+	public int instanceId { get { return InstanceId; } }
+	public string name { get { return GetName(); } }
+	string ISdlDevice.Name { get { return GetName(); } }
+	public InputSource inputSource { get { return this.InputSource; } }
+	public System.Guid instanceGuid { get { return GetUniqueGuid(); } }
+	public System.Guid deviceInstanceGuid { get { return GetUniqueGuid(); } }
+	public System.Guid productGuid { get { return GetDeviceGuid(); } }
+	public string productName { get { return GetName(); } }
+	public string customName { get { return GetDisplayName(); } }
+	public PidVid pidVid { get { return GetPidVid(); } }
+	public int productId { get { return GetProductId(); } }
+	public int vendorId { get { return GetVendorId(); } }
+	public int productRevision { get { return GetProductVersion(); } }
+	public SDLDeviceType deviceType { get { return GetDeviceType(); } }
+	public int sortKey { get { return GetDeviceIndex(); } }
+	public int hardwareAxisCount { get { return this.AxisCount; } }
+	public int hardwareButtonCount { get { return this.ButtonCount; } }
+	public int hardwareHatCount { get { return this.HatCount; } }
+	public int axisCount { get { return this.AxisCount; } }
+	public int buttonCount { get { return this.ButtonCount; } }
+	public int hatCount { get { return this.HatCount; } }
+	public int axisValueCount { get { return this.AxisCount; } }
+	public int buttonValueCount { get { return this.ButtonCount; } }
+	public int hatValueCount { get { return this.HatCount; } }
+	// An SDL GUID starts with the bus type, 0x0005 for Bluetooth.
+	public bool isBluetooth { get { return GetDeviceGuid().ToString("N").StartsWith("0500", StringComparison.Ordinal); } }
+	public bool isBluetoothDevice { get { return isBluetooth; } }
+	public bool supportsVibration { get { return HasHaptics(); } }
+	public int localVibrationMotorCount { get { return GetHapticCount(); } }
+	public int motorCount { get { return GetHapticCount(); } }
+	public Controller.Extension extension { get { return GetExtension(); } }
+	public bool hasReceivedInput { get { return HasReceivedElements(); } }
+	public string joystickPath { get { return GetDevicePath(); } }
+	public string serialNumber { get { return ((SdlDeviceInfo)this.DeviceInfo).Serial; } }
 
 	public bool HasElements()
 	{
@@ -142,6 +187,10 @@ internal abstract class HapticsDeviceBase : SdlControllerBase, JoystickDevice, I
 	{
 		return Vector2.zero;
 	}
+
+	public int GetHatHeading(int id) { return GetHat(id); }
+	public float GetAxisCalibrated(int id) { return GetAxis(id); }
+	Vector2 JoystickDevice.GetBallDelta(int id) { return GetBall(id); }
 	
 	// Updating
 	
@@ -173,6 +222,8 @@ internal abstract class HapticsDeviceBase : SdlControllerBase, JoystickDevice, I
 		BindHandle(Handle as DeviceHandle);
 	}
 	
+	void JoystickDevice.SetElementValue(ElementType elementType, byte elementIndex, short value, double timestamp) { SetElement(elementType, elementIndex, value, timestamp); }
+
 	private void UpdateButton(byte deviceElement, bool value, double timestamp)
 	{
 		// This is set before the range check, so any element event counts as received, even one

@@ -12,6 +12,20 @@ internal interface IButtonSource : IAxisSource, IDisposable
     bool IsConnected { get; }
     InputSource SourceKind { get; }
     bool IsVirtual { get; }
+    Guid InstanceGuid { get; }
+    Guid PersistentGuid { get; }
+    string Name { get; }
+    string SystemName { get; }
+    PidVid PidVid { get; }
+    int ProductId { get; }
+    int Slot { get; }
+    int SortOrder { get; }
+    bool IsBluetooth { get; }
+    System.Collections.Generic.IList<Controller.Extension> Extensions { get; }
+    /// <summary>
+    /// Null when the device is ready as soon as it is found.
+    /// </summary>
+    IDeviceInitialization Initialization { get; }
     void SetLed(int p0);
     float ReadAxisValue(int p0);
     int ReadButtonCode(int p0);

@@ -26,6 +26,23 @@ abstract class InputSourceBase : HidControllerBase, IButtonSource, IAxisSource, 
     public abstract int ReadHatDirection(int index);
     public abstract void ReadSerialAndName(int identifierId, out string name, out string elementName);
 
+    public Guid InstanceGuid { get { return GetHardwareGuid(); } }
+    public Guid PersistentGuid { get { return GetDriverGuid(); } }
+    public string Name { get { return GetProductName(); } }
+    public string SystemName { get { return GetProductName(); } }
+    public PidVid PidVid { get { return GetPidVid(); } }
+    public int ProductId { get { return GetProductId(); } }
+    public int Slot { get { return GetInstanceId(); } }
+    public int SortOrder { get { return GetInstanceId(); } }
+    // The HID interface's IsAvailable marks a Bluetooth connection (see ControllerDeviceInfo.DeviceIdentity).
+    public bool IsBluetooth { get { return GetDeviceInfo().HidInterface.HasValue && GetDeviceInfo().HidInterface.Value.IsAvailable; } }
+    public System.Collections.Generic.IList<Controller.Extension> Extensions { get { return GetExtensions(); } }
+    public IDeviceInitialization Initialization { get { return null; } }
+
+    protected Rewired.HID.Drivers.HIDDeviceDriver driver { get { return hidDeviceDriver; } }
+    protected string deviceName { get { return GetProductName(); } }
+    protected ControllerDeviceInfo HidDriverLookup { get { return GetDeviceInfo(); } }
+
     protected InputSourceBase(ControllerDeviceInfo m) : base(m) {
 		m_instanceId = NextInstanceId;
     }

@@ -102,7 +102,7 @@ class JoystickHaptics : HapticsDeviceBase, IRumbleReceiver, JoystickDevice, IVib
         }
     }
 
-    protected override void OpenDevice(DeviceHandle JoyStickHandle)
+    protected override void BindHandle(DeviceHandle JoyStickHandle)
     {
         if (!isAvailable)
             return;
@@ -152,7 +152,7 @@ class JoystickHaptics : HapticsDeviceBase, IRumbleReceiver, JoystickDevice, IVib
     /// Maps hat bit combinations to hundredths of a degree, clockwise from up (1): 3 is up and
     /// right, 45 degrees. Centered and unknown values give -1.
     /// </summary>
-    protected override int HatToAngle(Int16 value)
+    protected override int NormalizeHat(Int16 value)
     {
         switch (value)
         {

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Text;
 using System.Text.RegularExpressions;
 using Rewired;
-using Rewired.Controller;
+using static Rewired.Controller;
 using Rewired.HID.Drivers;
 using Rewired.Platforms.Linux.Udev;
 using Rewired.Utils;

@@ -46,6 +46,8 @@ namespace Rewired
         readonly float[] _axes;
         readonly bool[] _held, _was;
         GamepadTemplate _template;
+        /// <summary>The device layer's record of this joystick, if a device layer connected it.</summary>
+        internal Interfaces.IInputManagerJoystickPublic source;
 
         public Joystick(string name, int axisCount, int buttonCount, bool isGamepad) : base(name, ControllerType.Joystick)
         {
@@ -82,6 +84,9 @@ namespace Rewired
             if (!isGamepad) return null;
             return (_template ??= new GamepadTemplate(this)) as T;
         }
+
+        /// <summary>Sets a vibration motor's level (0..1) on the device, if it has that motor.</summary>
+        public void SetVibration(int motorIndex, float motorLevel) => source?.SetVibration(motorLevel, motorIndex);
 
         /// <summary>This frame's values become the ones the Get* methods read; the old ones give the down edges.</summary>
         internal void Latch()

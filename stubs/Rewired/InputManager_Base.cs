@@ -16,6 +16,8 @@ namespace Rewired
         public ControllerMap[] joystickMaps;
         /// <summary>Default keyboard maps (element index = KeyCode).</summary>
         public ControllerMap[] keyboardMaps;
+        /// <summary>The settings (e.g. which Linux device layer to use).</summary>
+        public Data.UserData userData = new Data.UserData();
 
         void Awake()
         {

@@ -51,6 +51,8 @@ namespace Rewired
             /// <summary>Every connected joystick, in connection order.</summary>
             public IList<Joystick> Joysticks => _joysticks.AsReadOnly();
 
+            public Keyboard Keyboard { get; } = new Keyboard();
+
             /// <summary>Connects a joystick: it gets an id and goes to the first player without one.</summary>
             public void AddJoystick(Joystick joystick)
             {
@@ -70,7 +72,10 @@ namespace Rewired
             }
         }
 
-        /// <summary>Called by the Input Manager's Awake: takes its actions, makes one player, raises InitializedEvent.</summary>
+        /// <summary>
+        /// Called by the Input Manager's Awake: takes its actions, makes one player, starts the platform's device
+        /// layer (which connects the devices present), raises InitializedEvent.
+        /// </summary>
         internal static void Initialize(InputManager_Base manager)
         {
             _manager = manager;
@@ -79,13 +84,15 @@ namespace Rewired
             _players.Clear();
             _players.Add(new Player(0, "Player0"));
             AssignFreeJoysticks();
+            StartDeviceLayer();
             InitializedEvent?.Invoke();
         }
 
-        /// <summary>Called when the Input Manager goes away: the library is no longer ready and forgets its devices.</summary>
+        /// <summary>Called when the Input Manager goes away: the device layer closes, the library is no longer ready and forgets its devices.</summary>
         internal static void ShutDown(InputManager_Base manager)
         {
             if (_manager != manager) return;
+            StopDeviceLayer();
             _manager = null;
             _actions.Clear();
             _players.Clear();
@@ -94,9 +101,10 @@ namespace Rewired
 
         internal static InputManager_Base manager => _manager;
 
-        /// <summary>Once per frame: latches the joysticks' element values, then each player's action values.</summary>
+        /// <summary>Once per frame: the device layer's values, then the joysticks' latched values, then each player's action values.</summary>
         internal static void Update()
         {
+            UpdateDeviceLayer();
             foreach (Joystick j in _joysticks) j.Latch();
             foreach (Player p in _players) p.Update();
         }

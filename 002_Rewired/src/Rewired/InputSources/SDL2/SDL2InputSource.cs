@@ -230,7 +230,7 @@ namespace Rewired.InputSources.SDL2 {
             }
         }
 
-        protected override bool IsAllowed(SdlDevice device) {
+        protected override bool IsAllowed(global::ISdlDevice device) {
             for (int i = 0; i < deviceAttributesBlacklist.Length; i++) {
                 if (string.Equals(device.name, deviceAttributesBlacklist[i], StringComparison.OrdinalIgnoreCase)) {
                     return false;
@@ -298,6 +298,10 @@ namespace Rewired.InputSources.SDL2 {
             joy.path = SdlNative.SDL_JoystickPath((IntPtr)(IntPtrWrapper)ptr);
             joy.serial = SdlNative.SDL_JoystickGetSerial((IntPtr)(IntPtrWrapper)ptr);
             joy.pidVid = new PidVid(SdlNative.SDL_JoystickGetProduct((IntPtr)(IntPtrWrapper)ptr), SdlNative.SDL_JoystickGetVendor((IntPtr)(IntPtrWrapper)ptr));
+            joy.buttonCount = SdlNative.SDL_JoystickNumButtons((IntPtr)(IntPtrWrapper)ptr);
+            joy.axisCount = SdlNative.SDL_JoystickNumAxes((IntPtr)(IntPtrWrapper)ptr);
+            joy.hatCount = SdlNative.SDL_JoystickNumHats((IntPtr)(IntPtrWrapper)ptr);
+            joy.ballCount = SdlNative.SDL_JoystickNumBalls((IntPtr)(IntPtrWrapper)ptr);
             return joy;
         }
 

@@ -278,7 +278,7 @@ namespace Rewired.InputSources.SDL3 {
             }
         }
 
-        protected override bool IsAllowed(ControllerDevice device) {
+        protected override bool IsAllowed(global::ISdlDevice device) {
 
             // explicit exclusion check
             for (int i = 0; i < SDL3InputSource.excludedDeviceNames.Length; i++) {
