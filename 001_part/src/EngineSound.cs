@@ -4,7 +4,7 @@ using UnityEngine;
 /// The player's engine, synthesized in OnAudioFilterRead: a square body plus a second square
 /// half an octave lower, detuned, so the two beat. Pitch and level climb from the idle values
 /// with the ship's speed. InteriorAmbient copies the idle tone for the cabin hum.
-/// Lives on the ship; with no ShipController beside it, it idles.
+/// Lives on the ship or a child of it; with no ShipController there or above, it idles.
 /// </summary>
 [RequireComponent(typeof(AudioSource))]
 public class EngineSound : MonoBehaviour
@@ -31,7 +31,7 @@ public class EngineSound : MonoBehaviour
         src.playOnAwake = true;
         src.loop = true;
         if (!src.isPlaying) src.Play();
-        _ship = GetComponent<ShipController>();
+        _ship = GetComponentInParent<ShipController>();
         _freq = _tFreq = idleFreq;
     }
 

@@ -642,6 +642,7 @@ public class ShipController : MonoBehaviour
         }
         if (PilotSim && !cinematic && !victoryLap && !warp) throttle = PilotThrottle(dt, throttle);
 
+        float speedBefore = _speed;
         if (throttle > 0f) _speed += accel * _vAccel * throttle * (1f + draftBoost * 0.6f) * dt;
         else if (throttle < 0f) _speed += brake * _vBrake * throttle * dt;
         else _speed -= idleDrag * dt;
@@ -680,7 +681,7 @@ public class ShipController : MonoBehaviour
         // In leap zones, during post-leap coasting, in cinematics, on a victory lap or under
         // SongPilot, the cap never cuts current speed. It only stops further gain.
         float cap = inLeap || _leapJump || _leapCoastT > 0f || cinematic || victoryLap || song
-            ? Mathf.Max(MaxSpeedNow, _speed) : MaxSpeedNow;
+            ? Mathf.Max(MaxSpeedNow, speedBefore) : MaxSpeedNow;
         if (!inLeap && !cinematic && !song)
             cap *= 1f - trimSpeedReserve * (1f - noseDown) - trimGripBrake * noseUp;
         if (!cinematic && !victoryLap)

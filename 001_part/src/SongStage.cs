@@ -343,6 +343,8 @@ public static class SongStage
             if ((sc.kind == BarKind.Groove || sc.kind == BarKind.Drive) && cb < sc.b1)
                 p.cosmetics.Add(new SongPlan.CosmeticCue
                     { t = BarTime(cb), kind = (CosmeticEvents.Kind)(cue++ % CosmeticEvents.KindCount), release = t1 });
+            // The uplink request comes on the first drive section, from its first bar clear of the zones.
+            if (p.uplinkT < 0f && sc.kind == BarKind.Drive && cb < sc.b1) p.uplinkT = BarTime(cb);
             SongPlan.ViewKind view = sc.kind == BarKind.Drive || sc.kind == BarKind.Toms ? SongPlan.ViewKind.Cockpit
                 : sc.kind == BarKind.Break || sc.kind == BarKind.Outro ? SongPlan.ViewKind.Cinematic
                 : SongPlan.ViewKind.External;
