@@ -43,11 +43,8 @@ namespace Host
         static Material _beam;
         static Material Beam => _beam != null ? _beam : (_beam = new Material(Shader.Find("Vectrex/Beam")));
 
-        static T Add<T>(GameObject go) where T : Component => go.AddComponent<T>();
-
-        static Camera MakeCamera(string name)
+        static Camera MakeCamera(GameObject go)
         {
-            var go = new GameObject(name);
             go.tag = "MainCamera";
             var cam = go.AddComponent<Camera>();
             cam.fieldOfView = 60f;
@@ -56,7 +53,7 @@ namespace Host
 
         static void BuildSplash()
         {
-            var cam = MakeCamera("Main Camera");
+            var cam = MakeCamera(new GameObject("Main Camera"));
             var go = new GameObject("Splash");
             go.SetActive(false);
             var splash = go.AddComponent<ThetaSplash>();
@@ -73,9 +70,7 @@ namespace Host
             var world = Child(root, "World");
 
             var camGo = Child(root, "Vector Camera");
-            camGo.tag = "MainCamera";
-            var cam = camGo.AddComponent<Camera>();
-            cam.fieldOfView = 60f;
+            var cam = MakeCamera(camGo);
             var chase = camGo.AddComponent<ChaseCamera>();
 
             var shipGo = Child(root, "Ship");
