@@ -49,7 +49,7 @@ public class JobTests
     }
 
     /// <summary>The segments VectorFont writes for a text.</summary>
-    static int TextSegments(string text)
+    internal static int TextSegments(string text)
     {
         var b = BeamMesh.Create("probe", new GameObject("probe").transform, null);
         VectorFont.Draw(b, text, 0f, 0f, 1f, 1f, 1.55f, 0.45f, Color.white);

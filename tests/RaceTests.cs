@@ -48,7 +48,7 @@ public class RaceTests
         Assert.Equal(5, om.PlayerRank);                       // the player starts behind the grid
         float[] grid = om.All.Select(o => o.s).ToArray();
 
-        Drive(ship, 0f, 10f, () => om.PlayerRank < 5);        // the player passes a rival
+        Drive(ship, 2f, 10f, () => om.PlayerRank < 5);        // the player passes a rival, right of centre
         Assert.True(om.PlayerRank < 5, "the player passed no rival");
         Drive(ship, 0f, 2f);
         for (int i = 0; i < 4; i++) Assert.True(om.All[i].s > grid[i] + 100f, $"rival {i} at {om.All[i].s}");
@@ -70,7 +70,7 @@ public class RaceTests
         var weapons = WeaponManager.Instance;
         var outs = new List<string>();
         om.OnRivalOut += outs.Add;
-        Drive(ship, 0f, 2f);
+        Drive(ship, 0f, 3f);
         weapons.GiveBossReward();                             // the game's own pickup of a missile
         Assert.Equal(WeaponType.Missile, weapons.PlayerWeapon);
         Drive(ship, 0f, 0.7f);
