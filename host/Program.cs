@@ -120,7 +120,7 @@ namespace Host
             {
                 Console.WriteLine($"state {game.MenuState}");
                 Console.WriteLine($"distance {game.ship.DistanceS:F0} m");
-                Console.WriteLine($"score {game.ship.Score:F0}");
+                Console.WriteLine($"score {(int)game.ship.Score}");
                 var opp = Object.FindFirstObjectByType<OpponentManager>();
                 if (opp != null) Console.WriteLine($"rank {opp.PlayerRank}");
             }
