@@ -171,7 +171,7 @@ public class CheckpointManager : MonoBehaviour
         _lastS = s;
         RefreshWorldEnd();
     }
-    void ResetRun() { _nextIndex = IndexAfter(ship.DistanceS); _timeLeft = timeLimit; TimedOut = false; StageCompleted = false; Passed = 0; _lastS = ship.DistanceS; RefreshWorldEnd(); }
+    void ResetRun() { _nextIndex = IndexAfter(ship.DistanceS); _timeLeft = timeLimit; TimedOut = false; StageCompleted = false; Passed = Mathf.Max(0, _nextIndex - 1); _lastS = ship.DistanceS; RefreshWorldEnd(); }
 
     void Update()
     {
@@ -180,7 +180,7 @@ public class CheckpointManager : MonoBehaviour
 
         // Un salto brusco all'indietro (respawn) riallinea al checkpoint successivo.
         if (s < _lastS - 50f)
-            { _nextIndex = IndexAfter(s); _timeLeft = timeLimit; TimedOut = false; Passed = 0; }
+            { _nextIndex = IndexAfter(s); _timeLeft = timeLimit; TimedOut = false; Passed = Mathf.Max(0, _nextIndex - 1); }
         // _lastS is updated before the Active check, so a respawn is still detected while the ship
         // is inactive.
         _lastS = s;
