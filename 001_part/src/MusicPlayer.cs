@@ -28,9 +28,8 @@ public class MusicPlayer : MonoBehaviour
         _src.playOnAwake = false;
         _src.loop = true;
         _src.spatialBlend = 0f;
-        // Clears any clips assigned in the inspector, so PlayRandom does nothing until tracks is
-        // set again.
-        tracks = new AudioClip[0];
+        // Keeps any clips assigned in the inspector; only a missing array becomes an empty one.
+        if (tracks == null) tracks = new AudioClip[0];
     }
 
     // 'tracks' può cambiare a runtime: le alternative non riservate si ricalcolano a ogni scelta.
