@@ -138,7 +138,7 @@ public class TitleCinematic : VectorSet
         // returns below, means a seek out of bars 89-93 still releases it.
         _fly.End();   // before we might return, or a seek past the pull-away strands it
 
-        if (!(counselor || face || holo)) { if (_covering) Uncover(); return; }
+        if (!(counselor || face || holo)) { if (_covering) Uncover(); MuteEngine = false; return; }
 
         if (!_covering) Cover();
         // The engine stays audible only during the face span. The rise and the counselor line mute
