@@ -295,6 +295,7 @@ internal class CompositeInputManager : Rewired.PlatformInputManager
             index = IndexOfJoystick(sourceJoystick.rewiredId, JoystickState.Disconnected);
             if(index >= 0) {
                 info = this.disconnectedControllerList[index];
+                info.SetInputManagerId(sourceJoystick.inputManagerId);
                 // Retain the previous slot id if it is still available
                 this.disconnectedControllerList.RemoveAt(index);
                 // A reconnecting controller keeps its old slot if no connected entry holds it.
@@ -527,7 +528,7 @@ internal class CompositeInputManager : Rewired.PlatformInputManager
 
         public System.Guid instanceGuid { get { return joystick.instanceGuid; } }
 
-        public System.Guid persistentGuid { get { return instanceGuid; } }
+        public System.Guid persistentGuid { get { return joystick.persistentGuid; } }
 
         public Rewired.Controller.Extension extension { get { return joystick.extension; } }
 
