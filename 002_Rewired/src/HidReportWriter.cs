@@ -321,11 +321,11 @@ internal sealed class HidReportWriter : IDisposable
                 return;
             }
 
-            // Repoints the queued report at the owned copy. The size becomes the buffer length,
-            // which can exceed the report's own size after growth, e.g. 64 bytes stored into a
-            // 128-byte buffer gives a size of 128.
+            // Repoints the queued report at the owned copy. The size stays the report's own size,
+            // which can be smaller than the buffer length after growth, e.g. 64 bytes stored into a
+            // 128-byte buffer gives a size of 64.
             _data.Report.outputReportData = _outputReportData.Pointer;
-            _data.Report.outputReportBufferSize = _outputReportData.Length;
+            _data.Report.outputReportBufferSize = report.outputReportBufferSize;
 
             // Set timeout
             _reportTimeout = timeoutMs;
