@@ -94,7 +94,10 @@ class JoystickHaptics : HapticsDeviceBase, IRumbleReceiver, JoystickDevice, IVib
             return;
 
         if (!IsReady())
+        {
+            SdlNative.sdlJoystickClose((IntPtr)Handle);
             Handle.Clear();
+        }
         else
         {
             SdlNative.sdlJoystickClose((IntPtr)Handle);
