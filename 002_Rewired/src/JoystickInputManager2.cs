@@ -491,10 +491,11 @@ internal partial class JoystickInputManager2 : PlatformInputManager
                 if (JoystickIndexExists(newList_joystickWrappers, j2.rewiredId)) continue; // this ID is already in use
                 if (j.CompareWith(j2) >= assignMatchMode)
                 {
-                    // The inner loop keeps going after a match, so a later old entry that also
-                    // matches overwrites the IDs copied here.
+                    // The inner loop stops at the first match, so a later old entry that also
+                    // matches cannot overwrite the IDs copied here.
                     j.CopyStateFrom(j2); // Give the new joystick the IDs and state of the old one
                     joystickFinder.Register(j);
+                    break;
                 }
             }
         }
