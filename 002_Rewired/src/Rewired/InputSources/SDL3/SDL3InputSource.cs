@@ -119,7 +119,7 @@ namespace Rewired.InputSources.SDL3 {
             
             int gamepadCount = 0;
             for (int i = 0; i < countInstanceIds.Count; i++) {
-                if (!SdlNative.IsGamepad(countInstanceIds[i])) {
+                if (SdlNative.IsGamepad(countInstanceIds[i])) {
                     gamepadCount++;
                 }
             }
