@@ -387,6 +387,7 @@ internal abstract class JoystickInputManager : Rewired.PlatformInputManager
 				{
 					joystick.CopyStateFrom(joystick2);
 					_joystickIdCache.AddOrUpdateRecord(joystick);
+					break;
 				}
 			}
 		}
