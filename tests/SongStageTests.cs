@@ -133,5 +133,8 @@ public class SongStageTests
         Assert.False(SongStage.Active);
         Assert.Null(SongStage.Plan);
         Assert.False(SongPilot.Armed);
+        var music = UnityEngine.Object.FindFirstObjectByType<MusicPlayer>();
+        Assert.Contains(music.CurrentLabel, music.trackLabels);   // the shuffle plays one of its tracks instead
+        Assert.True(music.GetComponent<AudioSource>().isPlaying);
     }
 }
