@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// Job 8: the top-10 table keeps its order and survives a restart.
+// High scores: the top-10 table keeps its order and survives a restart.
 [Collection("Engine")]
 public class HiScoresTests
 {

@@ -3,7 +3,7 @@ using Rewired;
 using UnityEngine;
 using Xunit;
 
-// Job 4: the input library's Input Manager prefab, the pad's element values reaching the game, the
+// The input library's Input Manager prefab, the pad's element values reaching the game, the
 // keyboard fallback, the CONTROLS screen's redefine/reset (PadSetup) and the uplink code (CodeChallenge).
 [Collection("Engine")]
 public class InputTests

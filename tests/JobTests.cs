@@ -8,7 +8,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Issue 8: the jobs the key scripts (host/scripts) play, on the program's race scene with the splash skipped.
+// The jobs the key scripts (host/scripts) play, on the program's race scene with the splash skipped.
 [Collection("Engine")]
 public class JobTests
 {

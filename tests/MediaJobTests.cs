@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Issue 8: jobs 10, 12 and 13 (pilot profile, music, synth audio) on the program's scenes.
+// The pilot profile, music and synth audio jobs on the program's scenes.
 [Collection("Engine")]
 public class MediaJobTests
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 6: the race scene's classes, run in the player loop from a hub launch of the real race scene.
+// The race scene's classes, run in the player loop from a hub launch of the real race scene.
 [Collection("Engine")]
 public class RaceTests
 {

@@ -5,7 +5,7 @@ using Rewired.Platforms;
 using UnityEngine;
 using Xunit;
 
-// Jobs 15-18: a pad reaches the game through the Linux device layer; SDL2's virtual joystick stands in for it.
+// The gamepad, rumble, diagnostics and source-fallback jobs: a pad reaches the game through the Linux device layer; SDL2's virtual joystick stands in for it.
 [Collection("Engine")]
 public class RewiredTests
 {

@@ -6,7 +6,7 @@ using System.Text;
 using UnityEngine;
 using Xunit;
 
-// Issue 7: the song stage - SongStage.Build on the shipped MIDI, and a race on it in the player loop.
+// The song stage - SongStage.Build on the shipped MIDI, and a race on it in the player loop.
 [Collection("Engine")]
 public class SongStageTests
 {

@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Issue 3: the splash draws its logo into a BeamMesh and then loads the race scene; the stroke
+// The splash draws its logo into a BeamMesh and then loads the race scene; the stroke
 // font has a glyph for every character of the game's text, and Measure fits what Draw lays out.
 [Collection("Engine")]
 public class SplashTests

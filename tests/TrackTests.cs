@@ -2,7 +2,7 @@ using Host;
 using UnityEngine;
 using Xunit;
 
-// Issue 5: the track as a function of s (TrackPath) and the level layouts the program generates at start.
+// The track as a function of s (TrackPath) and the level layouts the program generates at start.
 [Collection("Engine")]
 public class TrackTests
 {

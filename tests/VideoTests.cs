@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Job 11: the music video from the hangar's console, bar by bar on the song.
+// The music video from the hangar's console, bar by bar on the song.
 [Collection("Engine")]
 public class VideoTests
 {
