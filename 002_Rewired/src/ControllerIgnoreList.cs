@@ -359,15 +359,15 @@ internal abstract class SdlControllerBase : ISdlController, IDisposable {
 	}
 
 	public void Dispose() {
-		this.Dispose4(true);
+		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 
 	~SdlControllerBase() {
-		this.Dispose4(false);
+		this.Dispose(false);
 	}
 
-	protected virtual void Dispose4(bool disposing) {
+	protected virtual void Dispose(bool disposing) {
 		if (!this._disposed) {
 			this._disposed = true;
 		}

@@ -361,7 +361,7 @@ internal sealed class HidJoystickDevice : InputSourceBase {
     /// Safe to call more than once. The constructor's error path may call it on a partly built
     /// instance, so fields are checked for null.
     /// </summary>
-    protected override void Dispose5(bool disposing) {
+    protected override void Dispose(bool disposing) {
         if(isDisposed) return;
 
         if(disposing) {
@@ -373,7 +373,7 @@ internal sealed class HidJoystickDevice : InputSourceBase {
             if(_joystick != null) _joystick.Dispose();
         }
         isDisposed = true;
-        base.Dispose5(disposing);
+        base.Dispose(disposing);
     }
 
     #endregion

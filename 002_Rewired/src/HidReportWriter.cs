@@ -361,17 +361,17 @@ internal sealed class HidReportWriter : IDisposable
 
         public void Dispose() // From IDisposable
         {
-            Dispose3(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
         // Called by garbage collector
         ~ReportQueue()
         {
-            Dispose3(false);
+            Dispose(false);
         }
 
-        protected virtual void Dispose3(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (_disposed) return;
             if (disposing)

@@ -59,11 +59,11 @@ abstract class InputSourceBase : HidControllerBase, IButtonSource, IAxisSource, 
 		m_instanceId = value;
 	}
 
-    protected override void Dispose5(bool disposing) {
-        // The flag makes repeated calls return early, so the base Dispose5 runs at most once.
+    protected override void Dispose(bool disposing) {
+        // The flag makes repeated calls return early, so the base Dispose runs at most once.
         if(m_IsDisposed) return;
         m_IsDisposed = true;
-        base.Dispose5(disposing);
+        base.Dispose(disposing);
     }
 
     private static int NextInstanceId {

@@ -965,7 +965,7 @@ internal partial class JoystickInputManager2
             if (handler != null) handler(this.IsReady);
         }
 
-        public void Dispose6()
+        public void Dispose()
         {
             Release(true);
             GC.SuppressFinalize(this);

@@ -178,7 +178,7 @@ internal partial class JoystickInputManager2 : PlatformInputManager
                 // The source gets one last Poll before its handle is released.
                 if (source != null) source.Poll();
 
-                this.joysticks[i].Dispose6();
+                this.joysticks[i].Dispose();
             }
         }
 
@@ -341,7 +341,7 @@ internal partial class JoystickInputManager2 : PlatformInputManager
         {
             for (int i = 0; i < oldJoysticks.Count; i++)
             {
-                if (oldJoysticks[i] != null) oldJoysticks[i].Dispose6();
+                if (oldJoysticks[i] != null) oldJoysticks[i].Dispose();
             }
         }
     }

@@ -455,19 +455,19 @@ internal abstract class HidControllerBase : IAxisSource, IDisposable {
 	}
 
 	public void Dispose() {
-		Dispose5(true);
+		Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 
 	~HidControllerBase() {
-		Dispose5(false);
+		Dispose(false);
 	}
 
 	/// <summary>
 	/// The driver is disposed only on an explicit Dispose, not from the finalizer, since it may
 	/// already be finalized then.
 	/// </summary>
-	protected virtual void Dispose5(bool m) {
+	protected virtual void Dispose(bool m) {
 		if (isDisposed) {
 			return;
 		}
