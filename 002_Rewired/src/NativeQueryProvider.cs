@@ -8,7 +8,7 @@ internal static class NativeQueryProvider
     /// <summary>
     /// Direction 1 writes, 2 reads, 3 does both.
     /// </summary>
-    public static ulong VamASxLUzHsmixJiYIuzCLopXWQU(uint dir, int type, int nr, int size)
+    public static ulong Ioc(uint dir, int type, int nr, int size)
     {
         return ((ulong)dir << 30) | ((ulong)(uint)size << 16) | ((ulong)(uint)type << 8) | (uint)nr;
     }
@@ -16,8 +16,8 @@ internal static class NativeQueryProvider
     /// <summary>
     /// A read request.
     /// </summary>
-    public static ulong OOFQxsjMPUhSGuEXmZQnEIoKNJaB(int type, int nr, int size)
+    public static ulong Ior(int type, int nr, int size)
     {
-        return VamASxLUzHsmixJiYIuzCLopXWQU(DirectionRead, type, nr, size);
+        return Ioc(DirectionRead, type, nr, size);
     }
 }

@@ -9,15 +9,15 @@ internal static class SystemQueryHelper
 
 	public static ulong QueryByIndex(int m)
 	{
-		return NativeQueryProvider.VamASxLUzHsmixJiYIuzCLopXWQU(3u, SystemQueryHelper.QueryType, 7, m);
+		return NativeQueryProvider.Ioc(3u, SystemQueryHelper.QueryType, 7, m);
 	}
 
 	public static ulong LengthQuery
 	{
 		get
 		{
-			// The size argument 4 matches a single uint length.
-			return NativeQueryProvider.OOFQxsjMPUhSGuEXmZQnEIoKNJaB(SystemQueryHelper.QueryType, 1, 4);
+			// The size argument matches a single uint length.
+			return NativeQueryProvider.Ior(SystemQueryHelper.QueryType, 1, SystemQueryHelper.LengthSize);
 		}
 	}
 
@@ -28,7 +28,7 @@ internal static class SystemQueryHelper
 			// The encoded size comes from the marshaled layout of BufferBlock: a 4-byte Size plus
 			// the 4096-byte Payload, 4100 bytes in all. Changing either field changes this request
 			// code.
-			return NativeQueryProvider.OOFQxsjMPUhSGuEXmZQnEIoKNJaB(SystemQueryHelper.QueryType, 2, Marshal.SizeOf(typeof(SystemQueryHelper.BufferBlock)));
+			return NativeQueryProvider.Ior(SystemQueryHelper.QueryType, 2, Marshal.SizeOf(typeof(SystemQueryHelper.BufferBlock)));
 		}
 	}
 
