@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-internal static class DebugLog2
+internal static class SdlDebugLog
 {
 	/// <summary>
 	/// Calls and their argument evaluation are removed unless SDLDEBUG is defined.
