@@ -110,35 +110,35 @@ class JoystickHaptics : HapticsDeviceBase, IRumbleReceiver, JoystickDevice, IVib
         if (!isAvailable)
             return;
 
-        // A non-positive result from the axis initial-state query means no haptic device is
+        // A non-positive result from the is-haptic query means no haptic device is
         // opened.
-        if (SdlNative.sdlJoystickGetAxisInitialState((IntPtr)JoyStickHandle) <= 0)
+        if (SdlNative.sdlJoystickIsHaptic((IntPtr)JoyStickHandle) <= 0)
             return;
 
-        IntPtr joy_ptr = SdlNative.sdlGameControllerOpen((IntPtr)JoyStickHandle);
+        IntPtr haptic_ptr = SdlNative.sdlHapticOpenFromJoystick((IntPtr)JoyStickHandle);
 
-        if (joy_ptr == IntPtr.Zero)
+        if (haptic_ptr == IntPtr.Zero)
             return;
 
-        if (SdlNative.sdlHapticOpenFromJoystick(joy_ptr) != 0)
-            SdlNative.sdlHapticClose(joy_ptr);
+        if (SdlNative.sdlHapticRumbleInit(haptic_ptr) != 0)
+            SdlNative.sdlHapticClose(haptic_ptr);
         else
         {
-            DeviceRefWrapper joyHA = new DeviceRefWrapper(joy_ptr);
+            DeviceRefWrapper joyHA = new DeviceRefWrapper(haptic_ptr);
             if (!joyHA.IsValid)
                 return;
 
             // Stays 0 unless rumble is supported, then becomes 2.
-            int guid_value = 0;
+            int hapticCount = 0;
             SdlControllerBase.HapticCapabilities allVibFlags = SdlControllerBase.HapticCapabilities.None;
             allVibFlags |= SdlControllerBase.HapticCapabilities.Haptic;
             if (SdlNative.sdlHapticRumbleSupported((IntPtr)joyHA) == 1)
             {
                 allVibFlags |= SdlControllerBase.HapticCapabilities.HapticRumble;
-                guid_value = 2;
+                hapticCount = 2;
             }
 
-            Initialize(joyHA, allVibFlags, guid_value);
+            Initialize(joyHA, allVibFlags, hapticCount);
         }
     }
 

@@ -2,8 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The SDL2 haptics and rumble calls JoystickHaptics makes (libSDL2-2.0.so.0). Three names do not say what
-/// their call sites do with them; each is bound to the SDL function its call site needs (see EntryPoint).
+/// The SDL2 haptics and rumble calls JoystickHaptics makes (libSDL2-2.0.so.0).
 /// </summary>
 internal static class SdlNative
 {
@@ -38,13 +37,13 @@ internal static class SdlNative
 
     /// <summary>1 if the joystick has haptic features, 0 if not, negative on error.</summary>
     [DllImport(Lib, EntryPoint = "SDL_JoystickIsHaptic")]
-    public static extern int sdlJoystickGetAxisInitialState(IntPtr joystick);
+    public static extern int sdlJoystickIsHaptic(IntPtr joystick);
 
     /// <summary>Opens the joystick's haptic device; zero on failure.</summary>
     [DllImport(Lib, EntryPoint = "SDL_HapticOpenFromJoystick")]
-    public static extern IntPtr sdlGameControllerOpen(IntPtr joystick);
+    public static extern IntPtr sdlHapticOpenFromJoystick(IntPtr joystick);
 
     /// <summary>Readies the haptic device for rumble; 0 on success.</summary>
     [DllImport(Lib, EntryPoint = "SDL_HapticRumbleInit")]
-    public static extern int sdlHapticOpenFromJoystick(IntPtr haptic);
+    public static extern int sdlHapticRumbleInit(IntPtr haptic);
 }
