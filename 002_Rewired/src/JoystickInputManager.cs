@@ -14,7 +14,7 @@ internal abstract class JoystickInputManager : Rewired.PlatformInputManager
 	private readonly global::System.Func<Rewired.BridgedControllerHWInfo, Rewired.HardwareJoystickMap_InputManager> GetDefaultHardwareJoystickMap;
 	private readonly global::System.Func<int> GetUnusedRewiredSystemId;
 
-	protected abstract global::Rewired.Interfaces.IInputSource CreateInputSource(global::Rewired.Config.UpdateLoopSetting updateLoopSetting, bool useJoystickIds, bool useControllerLayouts, bool produceJoystickSnapshotEvents, bool useNativePlatform);
+	protected abstract global::Rewired.Interfaces.IInputSource CreateInputSource(global::Rewired.Config.UpdateLoopSetting updateLoopSetting, bool handleJoysticks, bool handleGamepads, bool pollForJoysticks, bool listenForJoysticks);
 
 	public JoystickInputManager(global::Rewired.Data.ConfigVars configVars, global::System.Func<global::Rewired.BridgedControllerHWInfo, global::Rewired.HardwareJoystickMap_InputManager> GetDefaultHardwareJoystickMap, global::System.Func<int> GetUnusedRewiredSystemId, bool useJoystickIds, bool useControllerLayouts, bool produceJoystickSnapshotEvents)
 	{
