@@ -124,23 +124,23 @@ internal class ControllerDeviceInfo {
 		/// and for a whole number of 0 or 1; anything else, including colon-separated hex, counts
 		/// as meaningful.
 		/// </summary>
-		private static bool IsMeaningfulId(string m) {
-			if (string.IsNullOrEmpty(m)) {
+		private static bool IsMeaningfulId(string id) {
+			if (string.IsNullOrEmpty(id)) {
 				return false;
 			}
-			int n;
-			for (n = 0; n < InvalidAddresses.Length; n++) {
-				if (string.Equals(m, InvalidAddresses[n], System.StringComparison.OrdinalIgnoreCase)) {
+			int i;
+			for (i = 0; i < InvalidAddresses.Length; i++) {
+				if (string.Equals(id, InvalidAddresses[i], System.StringComparison.OrdinalIgnoreCase)) {
 					return false;
 				}
 			}
 			// The pattern is unanchored, so any six single hex digits joined by colons anywhere in
 			// the text match.
-			if (Regex.IsMatch(m, "[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]")) {
+			if (Regex.IsMatch(id, "[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]:[a-fA-F0-9]")) {
 				return true;
 			}
-			ulong o;
-			if (ulong.TryParse(m, out o) && o <= 1) {
+			ulong number;
+			if (ulong.TryParse(id, out number) && number <= 1) {
 				return false;
 			}
 			return true;
@@ -438,20 +438,20 @@ internal abstract class HidControllerBase : IAxisSource, IDisposable {
 	/// A duplicate or null extension is ignored; a negative index inserts at the front and an index
 	/// past the end appends.
 	/// </summary>
-	protected void InsertExtension(int m, Extension n) {
-		if (n == null) {
+	protected void InsertExtension(int index, Extension extension) {
+		if (extension == null) {
 			return;
 		}
-		if (extensions.Contains(n)) {
+		if (extensions.Contains(extension)) {
 			return;
 		}
-		if (m < 0) {
-			m = 0;
-		} else if (m >= extensions.Count) {
-			extensions.Add(n);
+		if (index < 0) {
+			index = 0;
+		} else if (index >= extensions.Count) {
+			extensions.Add(extension);
 			return;
 		}
-		extensions.Insert(m, n);
+		extensions.Insert(index, extension);
 	}
 
 	public void Dispose() {
@@ -467,11 +467,11 @@ internal abstract class HidControllerBase : IAxisSource, IDisposable {
 	/// The driver is disposed only on an explicit Dispose, not from the finalizer, since it may
 	/// already be finalized then.
 	/// </summary>
-	protected virtual void Dispose(bool m) {
+	protected virtual void Dispose(bool disposing) {
 		if (isDisposed) {
 			return;
 		}
-		if (m && hidDeviceDriver != null) {
+		if (disposing && hidDeviceDriver != null) {
 			((IDisposable)hidDeviceDriver).Dispose();
 		}
 		isDisposed = true;

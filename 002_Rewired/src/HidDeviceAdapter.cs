@@ -133,7 +133,7 @@ internal sealed class HidDeviceAdapter : Rewired.HID.Drivers.HIDDeviceDriver.IHI
             int result = -1;
             double endTime = Rewired.ReInput.realTime + timeoutMs * 0.001;
             do {
-                result = _handle.IoControl(SystemQueryHelper.QueryByIndex(reportLength), (IntPtr)pinned);
+                result = _handle.IoControl(SystemQueryHelper.FeatureQuery(reportLength), (IntPtr)pinned);
                 // The first attempt always runs, so retryCount of 2 allows up to three ioctl
                 // calls, and a negative value still allows one.
                 retryCount--;

@@ -7,9 +7,9 @@ internal static class SystemQueryHelper
 
 	private const int LengthSize = 4;
 
-	public static ulong QueryByIndex(int m)
+	public static ulong FeatureQuery(int reportLength)
 	{
-		return NativeQueryProvider.Ioc(3u, SystemQueryHelper.QueryType, 7, m);
+		return NativeQueryProvider.Ioc(3u, SystemQueryHelper.QueryType, 7, reportLength);
 	}
 
 	public static ulong LengthQuery
