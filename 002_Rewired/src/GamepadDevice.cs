@@ -24,4 +24,15 @@ class GamepadDevice : JoystickHaptics
         }
         InitializeWithoutDevice(capabilities, motorCount);
     }
+
+    /// <summary>
+    /// The handle is a game controller, so it closes as one.
+    /// </summary>
+    protected override void OnStop()
+    {
+        if (Handle == null || !Handle.IsValid)
+            return;
+        Rewired.InputSources.SDL2.SdlNative.SDL_GameControllerClose((System.IntPtr)Handle);
+        Handle.Clear();
+    }
 }
