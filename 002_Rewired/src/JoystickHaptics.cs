@@ -93,16 +93,8 @@ class JoystickHaptics : HapticsDeviceBase, IRumbleReceiver, JoystickDevice, IVib
         if (Handle == null || !Handle.IsValid)
             return;
 
-        if (!IsReady())
-        {
-            SdlNative.sdlJoystickClose((IntPtr)Handle);
-            Handle.Clear();
-        }
-        else
-        {
-            SdlNative.sdlJoystickClose((IntPtr)Handle);
-            Handle.Clear();
-        }
+        SdlNative.sdlJoystickClose((IntPtr)Handle);
+        Handle.Clear();
     }
 
     protected override void BindHandle(DeviceHandle JoyStickHandle)
