@@ -39,7 +39,7 @@ internal abstract class HapticsDeviceBase : SdlControllerBase, JoystickDevice, I
 		: this(handle, info, DeviceKind.Joystick) { }
 
 	protected HapticsDeviceBase(DeviceHandle handle, HapticsSourceBase info, DeviceKind kind)
-		: this(handle, info, kind, info.VendorId, info.ProductId, info.ProductVersion, info.SlotIndex) { }
+		: this(handle, info, kind, Rewired.InputSources.SDL2.SdlNative.SDL_JoystickNumButtons((IntPtr)handle), Rewired.InputSources.SDL2.SdlNative.SDL_JoystickNumAxes((IntPtr)handle), Rewired.InputSources.SDL2.SdlNative.SDL_JoystickNumHats((IntPtr)handle), Rewired.InputSources.SDL2.SdlNative.SDL_JoystickNumBalls((IntPtr)handle)) { }
 
 	protected HapticsDeviceBase(DeviceHandle handle, HapticsSourceBase info, DeviceKind kind, int buttons, int axes, int hats, int balls)
 		: base(handle, info, ToSdlDeviceType(kind))
